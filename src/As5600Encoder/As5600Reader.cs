@@ -97,7 +97,8 @@ namespace As5600Encoder
             try
             {
                 _i2c = new FtdiI2cMaster();
-                _i2c.Open((uint)channelIndex, (uint)clk);
+                if (!_i2c.Open((uint)channelIndex, (uint)clk))
+                    throw new Exception($"FTDI channel {channelIndex} could not be opened.");
                 // The sensor is read before IsConnected is set. A device that does not ACK throws
                 // here, and the catch leaves the reader disconnected.
                 UpdateStatus();
@@ -250,10 +251,10 @@ namespace As5600Encoder
             => WriteRegister16(REG_CONF_HI, cfg);
 
         public As5600Configuration ReadConfiguration()
-            => new((ushort)ReadRegister16(REG_CONF_HI));
+            => new(ReadConfigurationRaw());
 
         public ushort ReadConfigurationRaw()
-            => ReadRegister16(REG_CONF_HI);
+            => (ushort)((ReadRegister8(REG_CONF_HI) << 8) | ReadRegister8(REG_CONF_HI + 1));
     }
 
     // =========================================================================
