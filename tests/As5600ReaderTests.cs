@@ -70,6 +70,8 @@ public class As5600ReaderTests
         Assert.Equal(0, cfg.WdCode);
         Assert.Equal(0, cfg.FthCode);
         Assert.Equal(3, cfg.SfCode);
+        Assert.Equal("2×", cfg.SfText);
+        Assert.Equal("10 LSB", new As5600Configuration(0x001C).FthText);
         Assert.StartsWith("0x2203  PWMF=115 Hz  OUTS=PWM output", cfg.ToString());
     }
 

@@ -89,7 +89,7 @@ namespace As5600Encoder
             4 => "18 LSB",
             5 => "21 LSB",
             6 => "24 LSB",
-            7 => "Reserved",
+            7 => "10 LSB",
             _ => "—",
         };
 
@@ -98,9 +98,9 @@ namespace As5600Encoder
         public string SfText => SfCode switch
         {
             0 => "16×",
-            1 => "32×",
-            2 => "64×",
-            3 => "128×",
+            1 => "8×",
+            2 => "4×",
+            3 => "2×",
             _ => "—",
         };
 
