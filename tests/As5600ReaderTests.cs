@@ -56,6 +56,7 @@ public class As5600ReaderTests
 
         reader.Dispose();
         Assert.False(reader.IsConnected);
+        Assert.Throws<Exception>(() => reader.ReadRegister8(0x00));
     }
 
     [Fact]

@@ -430,7 +430,7 @@ namespace As5600Encoder
             SEND_IMMEDIATE                                      // flush buffer back to PC
             };
             WriteBytes(buf.ToArray());
-            // Blocks until the reply byte arrives or the 1000 ms read timeout passes.
+            // Blocks until the reply byte arrives, and throws once the 1000 ms read timeout passes.
             var reply = ReadBytes(1);
 
             // Restore SDA_out / dir to idle 
@@ -476,7 +476,8 @@ namespace As5600Encoder
         {
             var buf = new byte[(int)count];
             uint actuallyRead = 0;
-            _ftdi.Read(buf, count, ref actuallyRead);
+            if (_ftdi.Read(buf, count, ref actuallyRead) != FTD2XX_NET.FTDI.FT_STATUS.FT_OK || actuallyRead != count)
+                throw new Exception("FTDI read failed or timed out.");
             return buf;
         }
 
