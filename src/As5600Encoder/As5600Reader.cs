@@ -100,7 +100,7 @@ namespace As5600Encoder
                 if (!_i2c.Open((uint)channelIndex, (uint)clk))
                     throw new Exception($"FTDI channel {channelIndex} could not be opened.");
                 // The sensor is read before IsConnected is set. A device that does not ACK throws
-                // here, and the catch leaves the reader disconnected.
+                // here, and the catch closes the channel and leaves the reader disconnected.
                 UpdateStatus();
                 IsConnected = true;
                 Status = $"{DateTime.Now:t} Подключено к каналу {channelIndex}";
@@ -108,6 +108,7 @@ namespace As5600Encoder
             }
             catch (Exception)
             {
+                _i2c?.Close();
                 IsConnected = false;
                 Status = $"{DateTime.Now:t} Не подключено";
                 return false;
