@@ -249,8 +249,16 @@ public partial class ConfigWindow : Window
         ushort zeroValue = 0x0000;
         // This writes zero to every field with no confirmation, then re-reads so the lists show
         // what the device now holds.
-        Reader.WriteRegister16(7, zeroValue); // CONF.H
+        try
+        {
+            Reader.WriteRegister16(7, zeroValue); // CONF.H
 
-        ReadFromDevice();
+            ReadFromDevice();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show($"Ошибка записи: {ex.Message}", "Ошибка",
+                MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 }
