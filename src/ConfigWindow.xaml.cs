@@ -124,16 +124,16 @@ public partial class ConfigWindow : Window
             // If a read below throws, the CONF fields already show this read while the text boxes
             // keep their older text.
             byte zmco = Reader.ReadRegister8(0); // ZMCO
-            CmbZmco.Text = Convert.ToString(zmco, 2).PadLeft(8, '0');
+            TxtZmco.Text = Convert.ToString(zmco, 2).PadLeft(8, '0');
 
             ushort zpos = Reader.ReadRegister16(1); // ZPOS.H
-            CmbZpos.Text = Convert.ToString(zpos, 2).PadLeft(16, '0');
+            TxtZpos.Text = Convert.ToString(zpos, 2).PadLeft(16, '0');
 
             ushort mpos = Reader.ReadRegister16(3); // MPOS.H
-            CmbMpos.Text = Convert.ToString(mpos, 2).PadLeft(16, '0');
+            TxtMpos.Text = Convert.ToString(mpos, 2).PadLeft(16, '0');
 
             ushort mang = Reader.ReadRegister16(5); // MANG.H
-            CmbMang.Text = Convert.ToString(mang, 2).PadLeft(16, '0');
+            TxtMang.Text = Convert.ToString(mang, 2).PadLeft(16, '0');
         }
         catch (Exception ex)
         {
