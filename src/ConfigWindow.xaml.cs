@@ -246,12 +246,11 @@ public partial class ConfigWindow : Window
 
     private void BtnReset_Click(object sender, RoutedEventArgs e)
     {
-        ushort zeroValue = 0x0000;
         // This writes zero to every field with no confirmation, then re-reads so the lists show
         // what the device now holds.
         try
         {
-            Reader.WriteRegister16(7, zeroValue); // CONF.H
+            Reader.WriteRegister16(7, 0x0000); // CONF.H
 
             ReadFromDevice();
         }

@@ -137,7 +137,7 @@ namespace As5600Encoder
                 throw new Exception("AS5600 did not ACK register address.");
 
             _i2c.SendStart(); // repeated start
-            if (!_i2c.WriteByte(((AS5600_ADDR << 1) | 0x01)))
+            if (!_i2c.WriteByte((AS5600_ADDR << 1) | 0x01))
                 throw new Exception("AS5600 did not ACK slave address (Read).");
 
             // A NACK on the only byte tells the sensor to stop sending before the STOP.
@@ -226,8 +226,7 @@ namespace As5600Encoder
             status.MagnetTooStrong = (statusByte & 0x08) != 0;  // MH  bit3 1=magnet too strong
 
             status.AGC = ReadRegister8(REG_AGC);            // 0x1A
-            var magnitudeRaw = ReadRegister16(REG_MAGNITUDE);      // 0x1B..0x1C  CORDIC magnitude
-            status.Magnitude = magnitudeRaw;
+            status.Magnitude = ReadRegister16(REG_MAGNITUDE);      // 0x1B..0x1C  CORDIC magnitude
 
             // Too strong takes precedence over too weak, and both take precedence over detected.
             // So MD set together with ML reports a weak magnet.
@@ -376,8 +375,7 @@ namespace As5600Encoder
         private void SetIdleState()
         {
             // both lines high, both outputs
-            var buf = new byte[] { SET_DATA_BITS_LOW_BYTE, 0x03, 0x03 }; // SCL=1, SDA_out=1, dir bytes
-            WriteBytes(buf);
+            WriteBytes(new byte[] { SET_DATA_BITS_LOW_BYTE, 0x03, 0x03 }); // SCL=1, SDA_out=1, dir bytes
         }
 
         // =====================================================================
@@ -462,8 +460,7 @@ namespace As5600Encoder
 
             WriteBytes(buf.ToArray());
 
-            var reply = ReadBytes(1);
-            return reply[0];
+            return ReadBytes(1)[0];
         }
 
 
@@ -475,7 +472,7 @@ namespace As5600Encoder
 
         private byte[] ReadBytes(uint count)
         {
-            var buf = new byte[(int)count];
+            var buf = new byte[count];
             uint actuallyRead = 0;
             if (_ftdi.Read(buf, count, ref actuallyRead) != FTD2XX_NET.FTDI.FT_STATUS.FT_OK || actuallyRead != count)
                 throw new Exception("FTDI read failed or timed out.");
